@@ -46,8 +46,8 @@ public static class ImenBarcode
         {
             var digit = Base36Alphabet.IndexOf(ch);
             if (digit < 0) return null;
-            // Very long input overflows long silently and may end up zero or negative, which the
-            // final check turns into null.
+            // A value past long gives null.
+            if (value > (long.MaxValue - digit) / 36L) return null;
             value = value * 36L + digit;
         }
 
