@@ -32,9 +32,9 @@ internal static class ServiceFileLog
                 File.AppendAllText(path, $"{DateTimeOffset.Now:O} [{level}] {category}: {message}{Environment.NewLine}");
             }
         }
-        catch (Exception protect)
+        catch (Exception ex)
         {
-            Console.Error.WriteLine("File logging failed: " + protect.Message);
+            Console.Error.WriteLine("File logging failed: " + ex.Message);
         }
     }
 }
